@@ -1,0 +1,24 @@
+namespace Launcher.UI.Converters;
+
+using System;
+using System.Globalization;
+using System.Windows;
+using System.Windows.Data;
+
+[ValueConversion(typeof(bool), typeof(Visibility))]
+public class InverseBoolToVisibilityConverter : IValueConverter
+{
+    public static readonly InverseBoolToVisibilityConverter Instance = new();
+
+    public object Convert(object v, Type t, object p, CultureInfo c)
+    {
+        // Only a boolean true collapses the element; null or non-bool values leave it visible.
+        return v is true ? Visibility.Collapsed : Visibility.Visible;
+    }
+
+    public object ConvertBack(object v, Type t, object p, CultureInfo c)
+    {
+        // Only Collapsed maps back to true; Hidden gives false.
+        return v is Visibility vis && vis == Visibility.Collapsed;
+    }
+}
