@@ -25,7 +25,7 @@ namespace CalviTor.Patch.Core.Updater.Manifests
         /// </summary>
         Task<Result<PatchManifest, DownloadErrorPayload>> FetchPatchManifestAsync(IVersion from, IVersion to, CancellationToken token);
 
-        Task<Result<SelfUpdateManifest, DownloadErrorPayload>> FetchSelfUpdateManifestAsync(CancellationToken token);
+        Task<Result<SelfUpdateManifest, DownloadErrorPayload>> FetchSelfUpdateManifestAsync(CancellationToken token = default);
 
         /// <summary>
         /// Returns an empty Optional when no usable build manifest exists at the path.

@@ -17,7 +17,7 @@ namespace CalviTor.Patch.Core.Updater.SelfUpdates
 
         Task<Result<SelfUpdateProcessingResult, SelfUpdateProcessorError>> UpdateAsync(
             SelfUpdateProcessorOptions options,
-            CancellationToken token
+            CancellationToken token = default
         );
     }
 

@@ -49,5 +49,14 @@ namespace CalviTor.Patch.Core.Updater.Updates
         /// Returned when UpdateAsync is given no plan.
         /// </summary>
         NoUpdatePlanProvided,
+        /// <summary>
+        /// An operation of the plan failed.
+        /// </summary>
+        UpdateProcessorFailed,
+        /// <summary>
+        /// No plan could be calculated.
+        /// </summary>
+        Planning,
+        InternalError,
     }
 }

@@ -125,7 +125,7 @@ namespace CalviTor.Patch.Core.Updater.Updates.Handlers
             _fileService.DeleteWithUnlock(originalPath);
         }
 
-        private static bool IsInsideFolder(string folder, string path)
+        internal static bool IsInsideFolder(string folder, string path)
         {
             var root = Path.GetFullPath(string.IsNullOrEmpty(folder) ? "." : folder);
             var full = Path.GetFullPath(path);

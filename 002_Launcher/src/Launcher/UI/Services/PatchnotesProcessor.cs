@@ -2,7 +2,6 @@ namespace Launcher.UI.Services;
 
 using Launcher.UI.Models;
 using CalviTor.Patch.Core;
-using CalviTor.Patch.Core.Extensions;
 using CalviTor.Patch.Core.IO.Downloads;
 using CalviTor.Patch.Core.IO.Files;
 using CalviTor.Patch.Core.IO.Http;

@@ -1,7 +1,6 @@
 namespace Launcher.UI.Services;
 
 using CalviTor.Patch.Core;
-using CalviTor.Patch.Core.Extensions;
 using CalviTor.Patch.Core.IO.Downloads;
 using CalviTor.Patch.Core.IO.Http;
 using CalviTor.Patch.Core.Loggers;

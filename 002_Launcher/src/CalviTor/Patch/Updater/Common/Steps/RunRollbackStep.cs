@@ -9,12 +9,9 @@ using CalviTor.Patch.Core.IO.Paths;
 using CalviTor.Patch.Core.Loggers;
 using CalviTor.Patch.Core.Configurations;
 using CalviTor.Patch.Core.Models.Indexes;
-using CalviTor.Patch.Core.Models.Packages;
 using CalviTor.Patch.Core.Updater.Configurations;
-using CalviTor.Patch.Core.Updater.Configurations.PostUpdate;
 using CalviTor.Patch.Core.Updater.IO.Paths;
 using CalviTor.Patch.Core.Updater.Manifests;
-using CalviTor.Patch.Core.Updater.TargetApp;
 using CalviTor.Patch.Core.Updater.Updates;
 using CalviTor.Patch.Core.Versioning;
 

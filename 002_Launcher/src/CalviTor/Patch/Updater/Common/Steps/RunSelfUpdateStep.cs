@@ -7,12 +7,9 @@ using CalviTor.Patch.Core.Loggers;
 using CalviTor.Patch.Core.Configurations;
 using CalviTor.Patch.Core.Updater.Configurations;
 using CalviTor.Patch.Core.IO.Paths;
-using CalviTor.Patch.Core.Updater.Configurations.PostUpdate;
 using CalviTor.Patch.Core.Updater.IO.Paths;
 using CalviTor.Patch.Core.Updater.Manifests;
-using CalviTor.Patch.Core.Updater.Scripts;
 using CalviTor.Patch.Core.Updater.SelfUpdates;
-using CalviTor.Patch.Core.Updater.TargetApp;
 
 namespace CalviTor.Patch.Updater.Common.Steps
 {

@@ -5,6 +5,9 @@ namespace CalviTor.Patch.Updater.Common.Services.Processes.Starters
 {
     public interface IProcessStarter : IService
     {
+        /// <summary>
+        /// TPath is constrained to IPath, so callers pass typed paths rather than raw strings.
+        /// </summary>
         void Start<TPath>(TPath processPath, string arguments) where TPath : IPath;
     }
 

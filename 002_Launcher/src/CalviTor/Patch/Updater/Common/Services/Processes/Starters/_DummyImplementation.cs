@@ -1,14 +1,3 @@
-namespace CalviTor.Patch.Updater.Common.Services.Processes.Starters
-{
-    public interface IProcessStarter : CalviTor.Patch.Core.Services.IService
-    {
-        /// <summary>
-        /// TPath is constrained to IPath, so callers pass typed paths rather than raw strings.
-        /// </summary>
-        void Start<TPath>(TPath processPath, string arguments) where TPath : CalviTor.Patch.Core.IO.Paths.IPath;
-    }
-}
-
 namespace CalviTor.Patch.Updater.Common.Services.Processes.Privileges
 {
     public interface IPrivilegesSetter

@@ -1,0 +1,6 @@
+namespace CalviTor.Patch.Core.Updater.SelfUpdates
+{
+    public struct SelfUpdateProcessingResult
+    {
+    }
+}

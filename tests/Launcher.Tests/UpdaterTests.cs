@@ -1,0 +1,165 @@
+using CalviTor.Patch.Core.IO.Downloads;
+using CalviTor.Patch.Core.Models.Indexes;
+using CalviTor.Patch.Core.Updater.Manifests;
+using CalviTor.Patch.Core.Updater.Plus;
+using CalviTor.Patch.Core.Updater.SelfUpdates;
+using CalviTor.Patch.Core.Updater.Updates;
+using CalviTor.Patch.Core.Updater.Updates.Operations;
+using CalviTor.Patch.Core.Updater.Verifiers;
+using CalviTor.Patch.Core.Versioning;
+using CalviTor.Patch.Updater.Common;
+using Xunit;
+
+namespace Launcher.Tests;
+
+/// <summary>
+/// The update rules, through the context with the Plus features as the runner joins them.
+/// </summary>
+public class UpdaterTests
+{
+    [Fact]
+    public void ThePlanPatchesWhereAllowedAndRepairsOtherwise()
+    {
+        using var workspace = new TestWorkspace();
+        var context = Start(workspace);
+        var policy = context.GetService<IUpdatePolicy>();
+        var index = new IndexManifest
+        {
+            Builds = { new IndexBuild { Version = "1.0.0", Size = 100 }, new IndexBuild { Version = "1.1.0", Size = 100 }, new IndexBuild { Version = "1.2.0", Size = 100 } },
+            Patches = { new IndexPatch { From = "1.0.0", To = "1.1.0", Size = 40 }, new IndexPatch { From = "1.1.0", To = "1.2.0", Size = 70 } }
+        };
+        string Plan(string local, string target, uint maximumPatches = 5, bool skipPatches = false, bool skipBigger = false)
+        {
+            var options = Options(context, local, target, maximumPatches, skipBigger);
+            options.SkipPatches = skipPatches;
+            var plan = policy.CalculatePlan(index, options);
+            return plan.IsError ? plan.Error.ToString() : string.Join(" ", plan.Ok.Operations.Select(operation => operation switch
+            {
+                RepairToVersionOperation repair => "repair " + repair.To,
+                ApplyPatchOperation patch => $"patch {patch.From}>{patch.To}",
+                _ => "?"
+            }));
+        }
+
+        Assert.Equal("TargetBuildDoesNotExist", Plan("1.0.0", "9.0.0"));
+        Assert.Equal("repair 1.2.0", Plan(null, "1.2.0"));
+        Assert.Equal("repair 1.2.0", Plan("1.0.0", "1.2.0", skipPatches: true));
+        Assert.Equal("patch 1.0.0>1.1.0 patch 1.1.0>1.2.0", Plan("1.0.0", "1.2.0"));
+        Assert.Equal("patch 1.1.0>1.2.0", Plan("1.1.0", "1.2.0", maximumPatches: 1));
+        Assert.Equal("repair 1.2.0", Plan("1.0.0", "1.2.0", maximumPatches: 1));
+        Assert.Equal("repair 1.1.0", Plan("1.0.0", "1.1.0", maximumPatches: 0));
+        Assert.Equal("repair 1.2.0", Plan("1.0.0", "1.2.0", skipBigger: true));
+        Assert.Equal("patch 1.0.0>1.1.0", Plan("1.0.0", "1.1.0", skipBigger: true));
+        Assert.Equal("repair 1.0.0", Plan("1.2.0", "1.0.0"));
+        Assert.Equal("", Plan("1.2.0", "1.2.0", maximumPatches: 0));
+    }
+
+    [Fact]
+    public async Task ARepairFromNothingInstallsTheBuild()
+    {
+        using var workspace = TestWorkspace.WithTwoBuilds();
+        var context = Start(workspace);
+
+        var result = await Update(context, null, "1.1.0");
+
+        Assert.True(result.IsOk);
+        Assert.Equal(workspace.ReadBuild("1.1.0", "sub/c.txt"), workspace.ReadApp("sub/c.txt"));
+        Assert.Equal(workspace.ReadBuild("1.1.0", "a.txt"), workspace.ReadApp("a.txt"));
+        Assert.Equal("1.1.0", context.GetService<IManifestProcessor>().GetLocalBuildManifest(new(Path.Combine(workspace.AppFolder, "build.json"))).Value.BuildVersion);
+    }
+
+    [Fact]
+    public async Task APatchTurnsTheOldFilesIntoTheNewOnes()
+    {
+        using var workspace = TestWorkspace.WithTwoBuilds();
+        var context = Start(workspace);
+        await Update(context, null, "1.0.0");
+
+        var result = await Update(context, "1.0.0", "1.1.0", maximumPatches: 1);
+
+        Assert.True(result.IsOk);
+        Assert.Equal(workspace.ReadBuild("1.1.0", "a.txt"), workspace.ReadApp("a.txt"));
+        Assert.Equal(workspace.ReadBuild("1.1.0", "sub/c.txt"), workspace.ReadApp("sub/c.txt"));
+        Assert.False(File.Exists(Path.Combine(workspace.AppFolder, "b.txt")));
+        Assert.Empty(Directory.GetFiles(workspace.AppFolder, "*.buffer", SearchOption.AllDirectories));
+    }
+
+    [Fact]
+    public async Task ACancelledUpdateThrowsInsteadOfFailing()
+    {
+        using var workspace = TestWorkspace.WithTwoBuilds();
+        var context = Start(workspace);
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Update(context, null, "1.1.0", token: new CancellationToken(true)));
+    }
+
+    [Fact]
+    public async Task TheVerifierReportsAMissingAndAChangedFile()
+    {
+        using var workspace = TestWorkspace.WithTwoBuilds();
+        var context = Start(workspace);
+        await Update(context, null, "1.1.0");
+        File.WriteAllText(Path.Combine(workspace.AppFolder, "a.txt"), "alpha version one, then TWO");
+        File.Delete(Path.Combine(workspace.AppFolder, "sub", "c.txt"));
+        var manifest = context.GetService<IManifestProcessor>().GetLocalBuildManifest(new(Path.Combine(workspace.AppFolder, "build.json")));
+
+        var result = await context.GetService<ILocalBuildVerifier>().VerifyAsync(new BuildVerifierOptions { LocalManifest = manifest, ApplicationSubfolderName = "app" }, CancellationToken.None);
+
+        var entries = result.Error.Entries.OrderBy(entry => entry.Path).Select(entry => (entry.Path, entry.State));
+        Assert.Equal(new[] { ("a.txt", VerificationEntryState.Corrupted), ("sub/c.txt", VerificationEntryState.Missing) }, entries);
+    }
+
+    [Fact]
+    public async Task TheSelfUpdateInstallsTheLaunchersFiles()
+    {
+        using var workspace = new TestWorkspace();
+        workspace.AddBuild("1.0.0", ("a.txt", "alpha"));
+        workspace.AddUpdater("1.0.0", ("Launcher.dll", "launcher one"));
+        workspace.AddUpdater("2.0.0", ("Launcher.dll", "launcher two"), ("lang/en.txt", "english"));
+        workspace.PublishAndServe();
+        var context = Start(workspace);
+        var manifests = context.GetService<IManifestProcessor>();
+        var target = (await manifests.FetchSelfUpdateManifestAsync()).Ok;
+
+        var result = await context.GetService<ISelfUpdateProcessor>().UpdateAsync(new SelfUpdateProcessorOptions { TargetManifest = target, ReuseAlreadyExistingFiles = true });
+
+        Assert.True(result.IsOk);
+        Assert.Equal("launcher two", File.ReadAllText(Path.Combine(workspace.ClientFolder, "Launcher.dll")));
+        var stored = manifests.GetLocalSelfUpdateManifest("updater.json").Value;
+        Assert.Equal("2.0.0", stored.Version);
+        File.Delete(Path.Combine(workspace.ClientFolder, "lang", "en.txt"));
+        var verification = await context.GetService<ILocalUpdaterVerifier>().VerifyAsync(new UpdaterVerifierOptions { LocalManifest = stored }, CancellationToken.None);
+        Assert.Equal(("lang/en.txt", VerificationEntryState.Missing), (verification.Error.Entries.Single().Path, verification.Error.Entries.Single().State));
+    }
+
+    private static UpdaterRuntimeContext Start(TestWorkspace workspace)
+    {
+        var context = workspace.CreateContext();
+        context.UseUpdaterPlusFeatures();
+        context.Initialize();
+        context.GetService<IDownloadService>().SetBaseUrl(workspace.Url);
+        return context;
+    }
+
+    private static UpdateProcessorOptions Options(UpdaterRuntimeContext context, string local, string target, uint maximumPatches = 0, bool skipBigger = false)
+    {
+        var versions = context.GetService<IVersionService>();
+        return new UpdateProcessorOptions
+        {
+            LocalVersion = local is null ? default : CalviTor.Patch.Core.Optional<IVersion>.Some(versions.Parse(local)),
+            TargetVersion = versions.Parse(target),
+            ApplicationSubfolderName = "app",
+            ReuseAlreadyExistingFiles = true,
+            DeleteFilesNotContainedInTargetVersion = true,
+            MaximumAmountOfPatchesBeforeSkipping = maximumPatches,
+            SkipPatchesIfTheirSizeIsBiggerThanRepair = skipBigger
+        };
+    }
+
+    private static async Task<CalviTor.Patch.Core.Result<UpdateProcessingResult, UpdateProcessorError>> Update(UpdaterRuntimeContext context, string local, string target, uint maximumPatches = 0, CancellationToken token = default)
+    {
+        var options = Options(context, local, target, maximumPatches);
+        var index = (await context.GetService<IManifestProcessor>().FetchIndexAsync(CancellationToken.None)).Ok;
+        return await context.GetService<IUpdateProcessor>().UpdateAsync(options, context.GetService<IUpdatePolicy>().CalculatePlan(index, options).Ok, token);
+    }
+}
