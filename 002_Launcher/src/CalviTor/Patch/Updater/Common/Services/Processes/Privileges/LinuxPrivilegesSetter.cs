@@ -9,8 +9,8 @@ namespace CalviTor.Patch.Updater.Common.Services.Processes.Privileges
         {
             var path = filePath.ToString();
 
-            // The path is wrapped in double quotes so that spaces survive. chmod is not awaited,
-            // so the execute bit may not be set yet when this returns.
+            // The path is wrapped in double quotes so that spaces survive. chmod is waited for, so
+            // the execute bit is set when this returns.
             var startInfo = new ProcessStartInfo
             {
                 FileName = "chmod",
@@ -20,10 +20,12 @@ namespace CalviTor.Patch.Updater.Common.Services.Processes.Privileges
                 CreateNoWindow = true
             };
             
-            new Process
+            using var process = new Process
             {
                 StartInfo = startInfo
-            }.Start();
+            };
+            process.Start();
+            process.WaitForExit();
         }
     }
 }
