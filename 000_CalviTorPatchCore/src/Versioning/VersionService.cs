@@ -29,22 +29,10 @@ namespace CalviTor.Patch.Core.Versioning
 
         public bool IsEqual(IVersion other)
         {
-            return other is DottedVersion version && Normalize(_parts).SequenceEqual(Normalize(version._parts));
+            return other is DottedVersion version && _parts.SequenceEqual(version._parts);
         }
 
         public override string ToString() => _text;
-
-        // "1.2" and "1.2.0" are the same version.
-        private static IEnumerable<long> Normalize(long[] parts)
-        {
-            var length = parts.Length;
-            while (length > 1 && parts[length - 1] == 0)
-            {
-                length--;
-            }
-
-            return parts.Take(length);
-        }
     }
 
     public class VersionService : BaseService<VersionService>, IVersionService

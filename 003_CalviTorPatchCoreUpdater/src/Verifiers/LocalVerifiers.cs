@@ -117,16 +117,12 @@ namespace CalviTor.Patch.Core.Updater.Verifiers
             var state = VerificationEntryState.Missing;
             if (fileService.Exists(path))
             {
-                var info = fileService.CollectInfo(path);
                 lock (clientFiles)
                 {
-                    clientFiles.Add(info);
+                    clientFiles.Add(fileService.CollectInfo(path));
                 }
 
-                using var handle = fileService.Open(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-                state = info.Size == manifest.Size && hashingService.GetHash(handle.Stream) == manifest.Hash
-                    ? VerificationEntryState.None
-                    : VerificationEntryState.Corrupted;
+                state = Matches(fileService, hashingService, path, manifest) ? VerificationEntryState.None : VerificationEntryState.Corrupted;
             }
 
             if (state != VerificationEntryState.None)
@@ -136,6 +132,20 @@ namespace CalviTor.Patch.Core.Updater.Verifiers
                     entries.Add(new VerificationEntry { Path = manifest.Path, State = state });
                 }
             }
+        }
+
+        /// <summary>
+        /// True when the existing file has the manifest's size and hash.
+        /// </summary>
+        public static bool Matches(IFileService fileService, IHashingService hashingService, IPath path, FileManifest manifest)
+        {
+            if (fileService.CollectInfo(path).Size != manifest.Size)
+            {
+                return false;
+            }
+
+            using var handle = fileService.Open(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            return hashingService.GetHash(handle.Stream) == manifest.Hash;
         }
 
         public static Result<VerificationError> ToResult(List<VerificationEntry> entries)

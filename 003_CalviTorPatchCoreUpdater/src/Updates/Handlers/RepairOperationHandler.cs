@@ -1,4 +1,3 @@
-using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using CalviTor.Patch.Core.Compression;
@@ -13,6 +12,7 @@ using CalviTor.Patch.Core.Progresses;
 using CalviTor.Patch.Core.Updater.IO.Paths;
 using CalviTor.Patch.Core.Updater.Manifests;
 using CalviTor.Patch.Core.Updater.Updates.Operations;
+using CalviTor.Patch.Core.Updater.Verifiers;
 
 namespace CalviTor.Patch.Core.Updater.Updates.Handlers
 {
@@ -116,7 +116,7 @@ namespace CalviTor.Patch.Core.Updater.Updates.Handlers
 
             if (_fileService.Exists(path))
             {
-                if (options.ReuseAlreadyExistingFiles && IsSameFile(file, path))
+                if (options.ReuseAlreadyExistingFiles && FileVerification.Matches(_fileService, _hashingService, path, file))
                 {
                     return;
                 }
@@ -146,17 +146,6 @@ namespace CalviTor.Patch.Core.Updater.Updates.Handlers
             }
 
             _fileService.DeleteWithUnlock(bufferPath);
-        }
-
-        private bool IsSameFile(FileManifest file, AbsolutePath path)
-        {
-            if (_fileService.CollectInfo(path).Size != file.Size)
-            {
-                return false;
-            }
-
-            using var handle = _fileService.Open(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-            return _hashingService.GetHash(handle.Stream) == file.Hash;
         }
 
         private bool TryGetFilePath(UpdateProcessorOptions options, string relativePath, out AbsolutePath path)
