@@ -81,11 +81,11 @@ public class CoreRulesTests
     {
         using var workspace = new TestWorkspace();
         var progress = workspace.CreateContext().GetService<IProgressService>();
-        progress.Set(0, 20000);
+        progress.Set(0, 1_000_000);
 
-        Parallel.For(0, 20000, _ => progress.IncreaseProgress(1));
+        Parallel.For(0, 1_000_000, _ => progress.IncreaseProgress(1));
 
-        Assert.Equal(20000, progress.Value);
+        Assert.Equal(1_000_000, progress.Value);
     }
 
     [Fact]
