@@ -35,13 +35,15 @@ public sealed class TestWorkspace : IDisposable
     public string Url { get; private set; } = "http://127.0.0.1:1/";
 
     /// <summary>
-    /// A workspace of the usual two builds: 1.1.0 changes a.txt, adds sub/c.txt and drops b.txt.
+    /// A workspace of the usual two builds: 1.1.0 changes the end of a.txt, adds sub/c.txt and drops
+    /// b.txt. a.txt starts with random text, so its patch is far smaller than the build.
     /// </summary>
     public static TestWorkspace WithTwoBuilds(double delay = 0, string s3 = null)
     {
         var workspace = new TestWorkspace();
-        workspace.AddBuild("1.0.0", ("a.txt", "alpha version one"), ("b.txt", "bravo"));
-        workspace.AddBuild("1.1.0", ("a.txt", "alpha version one, then two"), ("sub/c.txt", "charlie"));
+        var start = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(4000));
+        workspace.AddBuild("1.0.0", ("a.txt", start + "alpha version one"), ("b.txt", "bravo"));
+        workspace.AddBuild("1.1.0", ("a.txt", start + "alpha version one, then two"), ("sub/c.txt", "charlie"));
         workspace.PublishAndServe(delay, s3);
         return workspace;
     }

@@ -47,7 +47,7 @@ public class UpdaterTests
         Assert.Equal("patch 1.0.0>1.1.0 patch 1.1.0>1.2.0", Plan("1.0.0", "1.2.0"));
         Assert.Equal("patch 1.1.0>1.2.0", Plan("1.1.0", "1.2.0", maximumPatches: 1));
         Assert.Equal("repair 1.2.0", Plan("1.0.0", "1.2.0", maximumPatches: 1));
-        Assert.Equal("repair 1.1.0", Plan("1.0.0", "1.1.0", maximumPatches: 0));
+        Assert.Equal("patch 1.0.0>1.1.0 patch 1.1.0>1.2.0", Plan("1.0.0", "1.2.0", maximumPatches: 0));
         Assert.Equal("repair 1.2.0", Plan("1.0.0", "1.2.0", skipBigger: true));
         Assert.Equal("patch 1.0.0>1.1.0", Plan("1.0.0", "1.1.0", skipBigger: true));
         Assert.Equal("repair 1.0.0", Plan("1.2.0", "1.0.0"));
@@ -74,8 +74,10 @@ public class UpdaterTests
         using var workspace = TestWorkspace.WithTwoBuilds();
         var context = Start(workspace);
         await Update(context, null, "1.0.0");
+        // Only the patch can bring a.txt now.
+        File.Delete(Path.Combine(workspace.Published, "builds", "1.1.0", "artifacts", "a.txt.gz"));
 
-        var result = await Update(context, "1.0.0", "1.1.0", maximumPatches: 1);
+        var result = await Update(context, "1.0.0", "1.1.0");
 
         Assert.True(result.IsOk);
         Assert.Equal(workspace.ReadBuild("1.1.0", "a.txt"), workspace.ReadApp("a.txt"));
@@ -156,9 +158,10 @@ public class UpdaterTests
         };
     }
 
-    private static async Task<CalviTor.Patch.Core.Result<UpdateProcessingResult, UpdateProcessorError>> Update(UpdaterRuntimeContext context, string local, string target, uint maximumPatches = 0, CancellationToken token = default)
+    private static async Task<CalviTor.Patch.Core.Result<UpdateProcessingResult, UpdateProcessorError>> Update(UpdaterRuntimeContext context, string local, string target, CancellationToken token = default)
     {
-        var options = Options(context, local, target, maximumPatches);
+        // The options RunUpdateStep passes: no limit on the chain, a repair where it is smaller.
+        var options = Options(context, local, target, 0, skipBigger: true);
         var index = (await context.GetService<IManifestProcessor>().FetchIndexAsync(CancellationToken.None)).Ok;
         return await context.GetService<IUpdateProcessor>().UpdateAsync(options, context.GetService<IUpdatePolicy>().CalculatePlan(index, options).Ok, token);
     }

@@ -11,7 +11,7 @@ namespace CalviTor.Patch.Core.Updater.Updates
     /// <summary>
     /// Plans the chain of index patches from the local version to the target, or one repair to the
     /// target when there is no local version, patches are skipped, no chain exists, the chain is
-    /// longer than allowed or, when asked, bigger than the target build.
+    /// longer than allowed (a limit of 0 sets none) or, when asked, bigger than the target build.
     /// </summary>
     public class UpdatePolicy : BaseService<UpdatePolicy>, IUpdatePolicy
     {
@@ -41,7 +41,7 @@ namespace CalviTor.Patch.Core.Updater.Updates
                 : null;
 
             if (chain == null
-                || chain.Count > options.MaximumAmountOfPatchesBeforeSkipping
+                || (options.MaximumAmountOfPatchesBeforeSkipping > 0 && chain.Count > options.MaximumAmountOfPatchesBeforeSkipping)
                 || (options.SkipPatchesIfTheirSizeIsBiggerThanRepair && chain.Sum(patch => patch.Size) > targetBuild.Size))
             {
                 plan.Operations.Add(new RepairToVersionOperation(options.TargetVersion));

@@ -42,23 +42,34 @@ namespace CalviTor.Patch.Updater.Common.Services.Processes.Privileges
                 CreateNoWindow = true
             };
             
-            // The three commands start in this order but none is awaited, so they may overlap. The
-            // quarantine attribute is removed from the bundle, and then the bundle and its inner
-            // binary are marked executable.
-            new Process
+            // The three commands run one after the other, each waited for. The quarantine attribute
+            // is removed from the bundle, and then the bundle and its inner binary are marked executable.
+            using (var process = new Process
             {
                 StartInfo = removeQuarantineStartInfo
-            }.Start();
+            })
+            {
+                process.Start();
+                process.WaitForExit();
+            }
             
-            new Process
+            using (var process = new Process
             {
                 StartInfo = chmodAppStartInfo
-            }.Start();
+            })
+            {
+                process.Start();
+                process.WaitForExit();
+            }
             
-            new Process
+            using (var process = new Process
             {
                 StartInfo = chmodStartInfo
-            }.Start();
+            })
+            {
+                process.Start();
+                process.WaitForExit();
+            }
         }
     }
 }
