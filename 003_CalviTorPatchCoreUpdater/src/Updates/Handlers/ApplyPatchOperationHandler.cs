@@ -180,7 +180,7 @@ namespace CalviTor.Patch.Core.Updater.Updates.Handlers
             using var bufferHandle = _fileService.CreateWithSize(bufferPath, operation.Size);
 
             var url = ((HttpRelativeUrl)PathConstants.BuildsFolderName)
-                .Combine((HttpRelativeUrl)options.TargetVersion.ToString())
+                .Combine((HttpRelativeUrl)buildManifest.BuildVersion)
                 .Combine((HttpRelativeUrl)PathConstants.ArtifactsFolderName)
                 .Combine((HttpRelativeUrl)operation.ArtifactName);
 
