@@ -224,6 +224,12 @@ public class RunnerTests
         workspace.UseProxy(workspace.Serve());
         await runner.RunInit();
         Assert.Equal("Server unreachable", messages.Last<ErrorMessage>().Title);
+
+        // A configuration without its remote section has no workspace to reach.
+        messages.Clear();
+        File.WriteAllText(Path.Combine(workspace.ClientFolder, "config.json"), """{ "RuntimeConfiguration": { "LogLevel": "Debug" } }""");
+        await runner.RunInit();
+        Assert.Equal("Server unreachable", messages.Last<ErrorMessage>().Title);
     }
 
     /// <summary>

@@ -73,7 +73,20 @@ public class UpdaterTests
     {
         using var workspace = TestWorkspace.WithTwoBuilds();
         var context = Start(workspace);
-        await Update(context, null, "1.0.0");
+        // A patch whose added or updated file cannot be downloaded fails, keeps the old file and
+        // records no build.
+        foreach (var artifact in new[] { "builds/1.1.0/artifacts/sub__c.txt.gz", "patches/1.0.0_1.1.0/artifacts/a.txt.gz" })
+        {
+            await Update(context, null, "1.0.0");
+            var path = Path.Combine(workspace.Published, artifact);
+            File.Move(path, path + ".away");
+            Assert.True((await Update(context, "1.0.0", "1.1.0")).IsError);
+            File.Move(path + ".away", path);
+            Assert.False(File.Exists(Path.Combine(workspace.AppFolder, "build.json")));
+        }
+
+        Assert.Equal(workspace.ReadBuild("1.0.0", "a.txt"), workspace.ReadApp("a.txt"));
+        Assert.Empty(Directory.GetFiles(workspace.AppFolder, "*.buffer", SearchOption.AllDirectories));
         // Only the patch can bring a.txt now.
         File.Delete(Path.Combine(workspace.Published, "builds", "1.1.0", "artifacts", "a.txt.gz"));
 
@@ -122,8 +135,14 @@ public class UpdaterTests
         var context = Start(workspace);
         var manifests = context.GetService<IManifestProcessor>();
         var target = (await manifests.FetchSelfUpdateManifestAsync()).Ok;
+        var options = new SelfUpdateProcessorOptions { TargetManifest = target, ReuseAlreadyExistingFiles = true };
+        var english = Path.Combine(workspace.Published, "updater", "artifacts", "lang__en.txt.gz");
+        File.Move(english, english + ".away");
+        Assert.True((await context.GetService<ISelfUpdateProcessor>().UpdateAsync(options)).IsError);
+        Assert.False(manifests.GetLocalSelfUpdateManifest("updater.json").HasValue);
+        File.Move(english + ".away", english);
 
-        var result = await context.GetService<ISelfUpdateProcessor>().UpdateAsync(new SelfUpdateProcessorOptions { TargetManifest = target, ReuseAlreadyExistingFiles = true });
+        var result = await context.GetService<ISelfUpdateProcessor>().UpdateAsync(options);
 
         Assert.True(result.IsOk);
         Assert.Equal("launcher two", File.ReadAllText(Path.Combine(workspace.ClientFolder, "Launcher.dll")));

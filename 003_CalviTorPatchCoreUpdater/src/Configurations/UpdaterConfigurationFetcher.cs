@@ -60,7 +60,7 @@ namespace CalviTor.Patch.Core.Updater.Configurations
             }
 
             // IF we have a remote configuration URL specified in the local configuration file, we try to fetch from there
-            if (!string.IsNullOrWhiteSpace(local.Value.RemoteConfiguration.ConfigurationFileUrl))
+            if (!string.IsNullOrWhiteSpace(local.Value.RemoteConfiguration?.ConfigurationFileUrl))
             {
                 Logger.Info($"Local Configuration URL found: [{local.Value.RemoteConfiguration.ConfigurationFileUrl}]");
 
@@ -88,6 +88,7 @@ namespace CalviTor.Patch.Core.Updater.Configurations
             configuration.RuntimeConfiguration = new RuntimeConfiguration();
             configuration.RemoteConfiguration = new RemoteConfiguration();
             configuration.ApplicationsConfiguration = new TargetApplicationsConfiguration();
+            configuration.TargetUpdaterConfiguration = new TargetUpdaterConfiguration();
 
             Logger.Debug("Default configuration loaded");
 

@@ -43,5 +43,9 @@ namespace CalviTor.Patch.Core.Updater.SelfUpdates
         /// Returned when UpdateAsync is given nothing to apply.
         /// </summary>
         NoUpdatePlanProvided,
+        /// <summary>
+        /// Returned when a file of the target manifest cannot be downloaded.
+        /// </summary>
+        CannotDownloadArtifact,
     }
 }

@@ -30,6 +30,7 @@ namespace CalviTor.Patch.Core.Updater.SelfUpdates
         private IDownloadService _downloadService;
         private ICompressionService _compressionService;
         private IManifestProcessor _manifestProcessor;
+        private int _failedDownloads;
 
         public SelfUpdateProcessor(IRuntimeContext context) : base(context)
         {
@@ -66,7 +67,12 @@ namespace CalviTor.Patch.Core.Updater.SelfUpdates
 
             _progressService.Set(0, maximumAmountOfProgress);
 
+            _failedDownloads = 0;
             await HandleFilesAsync(options, token);
+            if (_failedDownloads > 0)
+            {
+                return SelfUpdateProcessorError.CannotDownloadArtifact;
+            }
 
             if (options.LocalManifest.HasValue && options.DeleteFilesNotContainedInTargetVersion)
             {
@@ -210,6 +216,7 @@ namespace CalviTor.Patch.Core.Updater.SelfUpdates
                 if (downloadResult.IsError)
                 {
                     SynchronizedLogger<SelfUpdateProcessor>.Error($"Download error: [{downloadResult.Error.ToString()}]");
+                    Interlocked.Increment(ref _failedDownloads);
                     return;
                 }
 

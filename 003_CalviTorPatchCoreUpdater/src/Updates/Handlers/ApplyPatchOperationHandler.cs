@@ -30,6 +30,7 @@ namespace CalviTor.Patch.Core.Updater.Updates.Handlers
         private readonly IVersionService _versionService;
         private readonly IDiffingService _diffingService;
         private readonly IProgressService _progressService;
+        private int _failedDownloads;
 
         public ApplyPatchOperationHandler(
             IManifestProcessor manifestProcessor,
@@ -84,7 +85,12 @@ namespace CalviTor.Patch.Core.Updater.Updates.Handlers
 
             _manifestProcessor.DeleteLocalBuildManifest(localBuildManifestPath);
             
+            _failedDownloads = 0;
             await ProcessManifestAsync(options, patchManifest, buildManifest, token);
+            if (_failedDownloads > 0)
+            {
+                return ApplyPatchOperationError.CannotDownloadArtifact;
+            }
 
             _manifestProcessor.StoreBuildManifestLocally(buildManifest, localBuildManifestPath);
 
@@ -190,6 +196,7 @@ namespace CalviTor.Patch.Core.Updater.Updates.Handlers
             if (downloadResult.IsError)
             {
                 SynchronizedLogger<ApplyPatchOperationHandler>.Error($"Download error: [{downloadResult.Error}]");
+                Interlocked.Increment(ref _failedDownloads);
                 return;
             }
 
@@ -276,6 +283,15 @@ namespace CalviTor.Patch.Core.Updater.Updates.Handlers
             if (result.IsError)
             {
                 SynchronizedLogger<ApplyPatchOperationHandler>.Error($"Download error: [{result.Error}]");
+                Interlocked.Increment(ref _failedDownloads);
+                // The original comes back in place of the empty file, and the buffers go.
+                await originalHandle.DisposeAsync();
+                await oldHandle.DisposeAsync();
+                await bufferHandle.DisposeAsync();
+                await patchHandle.DisposeAsync();
+                _fileService.Rename(oldFilePath, originalPath);
+                _fileService.DeleteWithUnlock(bufferPath);
+                _fileService.DeleteWithUnlock(patchPath);
                 return;
             }
 

@@ -30,13 +30,14 @@ namespace CalviTor.Patch.Core.Updater.Updates.Handlers
     }
 
     /// <summary>
-    /// Patch application fails when either the patch manifest or the target build manifest cannot
-    /// be fetched.
+    /// Patch application fails when the patch manifest, the target build manifest or an artifact
+    /// cannot be fetched.
     /// </summary>
     public enum ApplyPatchOperationError
     {
         None = 0,
         CannotFetchPatchManifest,
-        CannotFetchBuildManifest
+        CannotFetchBuildManifest,
+        CannotDownloadArtifact
     }
 }

@@ -78,7 +78,7 @@ namespace CalviTor.Patch.Updater.Common.Steps
             if (indexDownloadedResult.IsError)
             {
                 var updaterConfig = _context.GetService<IConfigurationService>().GetConfiguration<UpdaterConfiguration>();
-                SynchronizedLogger<CheckUpdateCheck>.Error($"Cannot fetch the Index Manifest from [{updaterConfig.Value.RemoteConfiguration.RemoteWorkspaceUrl}]");
+                SynchronizedLogger<CheckUpdateCheck>.Error($"Cannot fetch the Index Manifest from [{updaterConfig.Value.RemoteConfiguration?.RemoteWorkspaceUrl}]");
 
                 // Notify UI that connection failed
                 MessageBase.Broadcast<ServerConnectionChangedMessage>(

@@ -40,7 +40,7 @@ public class ConfigurationLoadingStep : IProcessingStep
         IDownloadService downloadService = _context.GetService<IDownloadService>();
         // Downloads resolve against this workspace URL, so it must be set before any step starts
         // fetching manifests or files.
-        downloadService.SetBaseUrl(configuration.Value.RemoteConfiguration.RemoteWorkspaceUrl);
+        downloadService.SetBaseUrl(configuration.Value.RemoteConfiguration?.RemoteWorkspaceUrl);
 
         // Register S3 request signing (no-op when the S3 settings are absent or incomplete)
         RegisterS3SigningIfEnabled();

@@ -62,7 +62,7 @@ public class RunRepairStep : IProcessingStep
             var configurationService = _context.GetService<IConfigurationService>();
             var config = configurationService.GetConfiguration<UpdaterConfiguration>();
             SynchronizedLogger<RunRepairStep>.Error(
-                $"Cannot fetch the Index Manifest from [{config.Value.RemoteConfiguration.RemoteWorkspaceUrl}]");
+                $"Cannot fetch the Index Manifest from [{config.Value.RemoteConfiguration?.RemoteWorkspaceUrl}]");
             throw new PatcherException(
                 "Server unreachable",
                 "The index manifest could not be retrieved from the server. Please check your network connection.");

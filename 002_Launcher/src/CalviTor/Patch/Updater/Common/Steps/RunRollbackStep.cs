@@ -66,7 +66,7 @@ namespace CalviTor.Patch.Updater.Common.Steps
             if (indexResult.IsError)
             {
                 var xConfiguration = _context.GetService<IConfigurationService>().GetConfiguration<UpdaterConfiguration>();
-                SynchronizedLogger<RunRollbackStep>.Error($"Cannot fetch the Index Manifest from [{xConfiguration.Value.RemoteConfiguration.RemoteWorkspaceUrl}]");
+                SynchronizedLogger<RunRollbackStep>.Error($"Cannot fetch the Index Manifest from [{xConfiguration.Value.RemoteConfiguration?.RemoteWorkspaceUrl}]");
                 throw new PatcherException("Server unreachable",
                     "The index manifest could not be retrieved from the server. Please check your network connection.");
             }

@@ -44,7 +44,7 @@ namespace CalviTor.Patch.Updater.Common.Steps
             if (remoteSelfUpdateManifest.IsError)
             {
                 var xConfiguration = context.GetService<IConfigurationService>().GetConfiguration<UpdaterConfiguration>();
-                Logger.Warning($"Cannot fetch the Self Update Manifest from [{xConfiguration.Value.RemoteConfiguration.RemoteWorkspaceUrl}]. Skipping...");
+                Logger.Warning($"Cannot fetch the Self Update Manifest from [{xConfiguration.Value.RemoteConfiguration?.RemoteWorkspaceUrl}]. Skipping...");
                 return;
             }
 

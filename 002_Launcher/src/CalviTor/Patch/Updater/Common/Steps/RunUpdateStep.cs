@@ -62,7 +62,7 @@ namespace CalviTor.Patch.Updater.Common.Steps
             if (indexManifestResult.IsError)
             {
                 var configuration = _context.GetService<IConfigurationService>().GetConfiguration<UpdaterConfiguration>();
-                Logger.Error($"Cannot fetch the Index Manifest from [{configuration.Value.RemoteConfiguration.RemoteWorkspaceUrl}]");
+                Logger.Error($"Cannot fetch the Index Manifest from [{configuration.Value.RemoteConfiguration?.RemoteWorkspaceUrl}]");
                 throw new PatcherException("Server unreachable", "The index manifest could not be retrieved from the server. Please check your network connection.");
             }
 
