@@ -1,4 +1,6 @@
 using System.Text.Json;
+using CalviTor.Patch.Core.IO.Downloads;
+using CalviTor.Patch.Updater.Common;
 using Launcher.UI.Core;
 using Launcher.UI.Messages;
 using Launcher.UI.Models;
@@ -193,6 +195,8 @@ public class RunnerTests
         workspace.WriteConfiguration(s3: """{ "Enabled": true, "Region": "eu-west-1", "AccessKey": "AKTEST", "SecretKey": "secret" }""");
         var runner = await StartInstalled(workspace, writeConfiguration: false);
         AssertInstalled(workspace, "1.1.0", "a.txt", "sub/c.txt");
+        var header = await UpdaterRuntimeContext.Instance.GetService<IDownloadService>().DownloadHeaderAsync("index.json", DownloadOptions.Default, CancellationToken.None);
+        Assert.True(header.IsOk);
 
         workspace.WriteConfiguration(s3: """{ "Enabled": true, "Region": "eu-west-1", "AccessKey": "AKTEST", "SecretKey": "wrong" }""");
         workspace.CreateContext();

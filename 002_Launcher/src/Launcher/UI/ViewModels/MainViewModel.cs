@@ -333,6 +333,11 @@ public partial class MainViewModel : ObservableObject,
             EtaText = string.Empty;
             StatusText = "Preparing update…";
             CancelUpdateCommand.NotifyCanExecuteChanged();
+            StartUpdateCommand.NotifyCanExecuteChanged();
+            LaunchAppCommand.NotifyCanExecuteChanged();
+            UninstallCommand.NotifyCanExecuteChanged();
+            RollbackCommand.NotifyCanExecuteChanged();
+            RepairCommand.NotifyCanExecuteChanged();
         });
     }
 
@@ -454,6 +459,12 @@ public partial class MainViewModel : ObservableObject,
         ErrorVisible = true;
         IsLoading = false;
         IsUpdating = false;
+        CancelUpdateCommand.NotifyCanExecuteChanged();
+        StartUpdateCommand.NotifyCanExecuteChanged();
+        LaunchAppCommand.NotifyCanExecuteChanged();
+        UninstallCommand.NotifyCanExecuteChanged();
+        RollbackCommand.NotifyCanExecuteChanged();
+        RepairCommand.NotifyCanExecuteChanged();
     }
 
     /// <summary>

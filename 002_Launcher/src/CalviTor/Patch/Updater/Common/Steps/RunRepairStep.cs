@@ -90,7 +90,7 @@ public class RunRepairStep : IProcessingStep
             SynchronizedLogger<RunRepairStep>.Error("The repair plan cannot be calculated!");
             // A plan failure returns without broadcasting the started message, so listeners may
             // see a finished message with no matching start.
-            RaiseRepairFinished(UpdateProcessorError.UpdateProcessorFailed);
+            RaiseRepairFinished(UpdateProcessorError.Planning);
             return;
         }
 

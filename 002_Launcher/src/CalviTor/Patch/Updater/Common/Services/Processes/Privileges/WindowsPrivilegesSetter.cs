@@ -9,21 +9,23 @@ namespace CalviTor.Patch.Updater.Common.Services.Processes.Privileges
         {
             var path = filePath.ToString();
             
-            // icacls grants the built-in Users group Modify (M) rights on the file. The command is
-            // started without waiting, so the rights may not be in place when this returns.
+            // icacls grants the built-in Users group Read and execute (RX) rights on the file. The
+            // command is waited for, so the rights are in place when this returns.
             var startInfo = new ProcessStartInfo
             {
                 FileName = "ICACLS",
-                Arguments = "\"" + path + "\" /grant \"Users\":M",
+                Arguments = "\"" + path + "\" /grant \"Users\":RX",
                 UseShellExecute = false,
                 WorkingDirectory = Path.GetDirectoryName(path),
                 CreateNoWindow = true
             };
             
-            new Process
+            using var process = new Process
             {
                 StartInfo = startInfo
-            }.Start();
+            };
+            process.Start();
+            process.WaitForExit();
         }
     }
 }

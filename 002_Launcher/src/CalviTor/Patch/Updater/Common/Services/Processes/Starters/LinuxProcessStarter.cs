@@ -35,10 +35,11 @@ namespace CalviTor.Patch.Updater.Common.Services.Processes.Starters
 
             // The process is started and then left running; nothing waits for it or watches its
             // exit.
-            new Process
+            using var process = new Process
             {
                 StartInfo = startInfo
-            }.Start();
+            };
+            process.Start();
         }
     }
 }

@@ -26,16 +26,17 @@ namespace CalviTor.Patch.Updater.Common.Services.Processes.Starters
             var startInfo = new ProcessStartInfo
             {
                 FileName = "open",
-                Arguments = $"-a '{path}' -n --args '{arguments}'",
+                Arguments = $"-a \"{path}\" -n --args {arguments}",
                 UseShellExecute = false,
                 WorkingDirectory = Path.GetDirectoryName(path),
                 CreateNoWindow = true
             };
 
-            new Process
+            using var process = new Process
             {
                 StartInfo = startInfo
-            }.Start();
+            };
+            process.Start();
         }
     }
 }

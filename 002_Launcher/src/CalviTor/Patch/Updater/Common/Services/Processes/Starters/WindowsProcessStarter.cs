@@ -33,10 +33,11 @@ namespace CalviTor.Patch.Updater.Common.Services.Processes.Starters
                 CreateNoWindow = true
             };
 
-            new Process
+            using var process = new Process
             {
                 StartInfo = startInfo
-            }.Start();
+            };
+            process.Start();
 
         }
     }
