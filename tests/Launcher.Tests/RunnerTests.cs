@@ -33,7 +33,7 @@ public class RunnerTests
         Assert.Equal(("None", "1.0.0", true), (check.LocalVersion, check.RemoteVersion, check.NeedsUpdate));
         var notes = messages.Last<PatchNodeMessage>();
         Assert.True(notes.onlineAvailable);
-        Assert.Equal(PatchNoteItemType.Fix, notes.patchNodes.patchNotes[0].Items[0].Type);
+        Assert.Equal(PatchNoteItemType.Fix, notes.patchNotes.patchNotes[0].Items[0].Type);
     }
 
     [Fact]
@@ -158,7 +158,7 @@ public class RunnerTests
 
         var notes = messages.Last<PatchNodeMessage>();
         Assert.False(notes.onlineAvailable);
-        Assert.Equal("Fixed it", notes.patchNodes.patchNotes[0].Items[0].Text);
+        Assert.Equal("Fixed it", notes.patchNotes.patchNotes[0].Items[0].Text);
     }
 
     [Fact]

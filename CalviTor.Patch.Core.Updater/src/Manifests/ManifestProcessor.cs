@@ -39,14 +39,14 @@ namespace CalviTor.Patch.Core.Updater.Manifests
 
         public async Task<Result<IndexManifest, DownloadErrorPayload>> FetchIndexAsync(CancellationToken cancellationToken)
         {
-            var idx = await _downloadService.DownloadJsonAsync<IndexManifest>(PathConstants.IndexManifestFileName, new DownloadOptions { Range = Optional<System.Range>.None() }, cancellationToken);
-            if (idx.IsError)
+            var indexResult = await _downloadService.DownloadJsonAsync<IndexManifest>(PathConstants.IndexManifestFileName, new DownloadOptions { Range = Optional<System.Range>.None() }, cancellationToken);
+            if (indexResult.IsError)
             {
-                Logger.Warning($"The [{PathConstants.IndexManifestFileName}] manifest cannot be downloaded. Error: [{idx.Error.Error.ToString()}] - Status Code: [{idx.Error.StatusCode}]");
-                return (Result<IndexManifest, DownloadErrorPayload>)idx.Error;
+                Logger.Warning($"The [{PathConstants.IndexManifestFileName}] manifest cannot be downloaded. Error: [{indexResult.Error.Error.ToString()}] - Status Code: [{indexResult.Error.StatusCode}]");
+                return (Result<IndexManifest, DownloadErrorPayload>)indexResult.Error;
             }
 
-            return (Result<IndexManifest, DownloadErrorPayload>)idx.Ok;
+            return (Result<IndexManifest, DownloadErrorPayload>)indexResult.Ok;
         }
 
         public async Task<Result<BuildManifest, DownloadErrorPayload>> FetchBuildManifestAsync(CalviTor.Patch.Core.Versioning.IVersion version, CancellationToken cancellationToken)
@@ -72,14 +72,14 @@ namespace CalviTor.Patch.Core.Updater.Manifests
             }
 
             var raw = _fileService.ReadContentAsString(localManifestPath);
-            var man = _serializationService.Deserialize<BuildManifest>(raw);
+            var manifest = _serializationService.Deserialize<BuildManifest>(raw);
 
-            if (man == null)
+            if (manifest == null)
             {
                 return Optional<BuildManifest>.None();
             }
 
-            return man;
+            return manifest;
         }
 
         public void StoreBuildManifestLocally(BuildManifest manifest, AbsolutePath localManifestPath)
@@ -106,14 +106,14 @@ namespace CalviTor.Patch.Core.Updater.Manifests
             }
 
             var raw = _fileService.ReadContentAsString(localManifestPath);
-            var man = _serializationService.Deserialize<SelfUpdateManifest>(raw);
+            var manifest = _serializationService.Deserialize<SelfUpdateManifest>(raw);
 
-            if (man == null)
+            if (manifest == null)
             {
                 return Optional<SelfUpdateManifest>.None();
             }
 
-            return man;
+            return manifest;
         }
 
         public void StoreSelfUpdateManifestLocally(SelfUpdateManifest manifest, AbsolutePath localManifestPath)

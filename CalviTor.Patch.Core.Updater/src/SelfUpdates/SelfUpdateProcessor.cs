@@ -240,8 +240,8 @@ namespace CalviTor.Patch.Core.Updater.SelfUpdates
                     continue;
                 }
 
-                var targetMan = target.TryGetFileManifestByPath((RelativePath)localManifest.Path);
-                if (!targetMan.HasValue)
+                var targetManifest = target.TryGetFileManifestByPath((RelativePath)localManifest.Path);
+                if (!targetManifest.HasValue)
                 {
                     _fileService.DeleteWithUnlock((RelativePath)localManifest.Path);
                 }

@@ -10,15 +10,15 @@ public class BoolToVisibilityConverter : IValueConverter
 {
     public static readonly BoolToVisibilityConverter Instance = new();
 
-    public object Convert(object v, Type t, object p, CultureInfo c)
+    public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
     {
         // Only a boolean true shows the element; false, null and non-bool values collapse it.
-        return v is true ? Visibility.Visible : Visibility.Collapsed;
+        return value is true ? Visibility.Visible : Visibility.Collapsed;
     }
 
-    public object ConvertBack(object v, Type t, object p, CultureInfo c)
+    public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
     {
         // Only Visible maps back to true; Hidden and Collapsed both give false.
-        return v is Visibility vis && vis == Visibility.Visible;
+        return value is Visibility vis && vis == Visibility.Visible;
     }
 }

@@ -14,13 +14,13 @@ public class ProgressValueConverter : IValueConverter
     /// </summary>
     public static readonly ProgressValueConverter Instance = new();
 
-    public object Convert(object v, Type t, object p, CultureInfo c)
-        => v is double d ? Math.Max(0, d) : 0d;
+    public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+        => value is double d ? Math.Max(0, d) : 0d;
 
     /// <summary>
     /// One-way only: writing back from the target leaves the source unchanged.
     /// </summary>
-    public object ConvertBack(object v, Type t, object p, CultureInfo c) => Binding.DoNothing;
+    public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) => Binding.DoNothing;
 }
 
 [ValueConversion(typeof(PatchNoteItemType), typeof(Brush))]
@@ -28,8 +28,8 @@ public class PatchItemTypeToBrushConverter : IValueConverter
 {
     public static readonly PatchItemTypeToBrushConverter Instance = new();
 
-    public object Convert(object v, Type t, object p, CultureInfo c)
-        => v is PatchNoteItemType type
+    public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+        => value is PatchNoteItemType type
             ? type switch
             {
                 PatchNoteItemType.Fix     => new SolidColorBrush(Color.FromRgb(0x2E, 0xC4, 0xB6)),
@@ -38,5 +38,5 @@ public class PatchItemTypeToBrushConverter : IValueConverter
             }
             : Brushes.White;
 
-    public object ConvertBack(object v, Type t, object p, CultureInfo c) => Binding.DoNothing;
+    public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) => Binding.DoNothing;
 }

@@ -10,15 +10,15 @@ public class InverseBoolToVisibilityConverter : IValueConverter
 {
     public static readonly InverseBoolToVisibilityConverter Instance = new();
 
-    public object Convert(object v, Type t, object p, CultureInfo c)
+    public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
     {
         // Only a boolean true collapses the element; null or non-bool values leave it visible.
-        return v is true ? Visibility.Collapsed : Visibility.Visible;
+        return value is true ? Visibility.Collapsed : Visibility.Visible;
     }
 
-    public object ConvertBack(object v, Type t, object p, CultureInfo c)
+    public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
     {
         // Only Collapsed maps back to true; Hidden gives false.
-        return v is Visibility vis && vis == Visibility.Collapsed;
+        return value is Visibility vis && vis == Visibility.Collapsed;
     }
 }

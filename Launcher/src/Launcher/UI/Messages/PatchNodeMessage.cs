@@ -4,7 +4,7 @@ using Launcher.UI.Models;
 
 public class PatchNodeMessage : MessageBase
 {
-    public PatchNotes patchNodes;
+    public PatchNotes patchNotes;
     /// <summary>
     /// False when the notes came from the local cache rather than the download.
     /// </summary>

@@ -38,7 +38,7 @@ class PatchnotesProcessor : BaseService<PatchnotesProcessor>
         base.Initialize();
     }
 
-    public async Task<Result<PatchNotes, DownloadErrorPayload>> FetchPatchnodes(CancellationToken cancellationToken)
+    public async Task<Result<PatchNotes, DownloadErrorPayload>> FetchPatchNotes(CancellationToken cancellationToken)
     {
 
         // No range, so the whole file is requested.
@@ -47,35 +47,35 @@ class PatchnotesProcessor : BaseService<PatchnotesProcessor>
             Range = Optional<Range>.None()
         };
 
-        var patchnodesResult = await _downloadService.DownloadJsonAsync<PatchNotes>(
+        var patchNotesResult = await _downloadService.DownloadJsonAsync<PatchNotes>(
             (HttpRelativeUrl) PatchnoteFileName,
             patchnoteDownloadOptions,
             cancellationToken);
 
         // A failure is logged and returned as the error side of the Result instead of being
         // thrown.
-        if (patchnodesResult.IsError)
+        if (patchNotesResult.IsError)
         {
-            Logger.Warning($"The [{PatchnoteFileName}] patchndes cannot be downloaded. Error: [{patchnodesResult.Error.Error.ToString()}] - Status Code: [{patchnodesResult.Error.StatusCode}]");
-            return patchnodesResult.Error;
+            Logger.Warning($"The [{PatchnoteFileName}] patch notes cannot be downloaded. Error: [{patchNotesResult.Error.Error.ToString()}] - Status Code: [{patchNotesResult.Error.StatusCode}]");
+            return patchNotesResult.Error;
         }
 
-        return patchnodesResult.Ok;
+        return patchNotesResult.Ok;
     }
 
-    public void StorePatchNodesLocally(PatchNotes nodes, AbsolutePath localPatchNodePath)
+    public void StorePatchNotesLocally(PatchNotes patchNotes, AbsolutePath localPatchNotesPath)
     {
         // The old cache is removed first. If serializing or writing then throws, no cache file is
         // left.
-        DeleteLocalPatchNodes(localPatchNodePath);
+        DeleteLocalPatchNotes(localPatchNotesPath);
 
-        var json = _serializationService.Serialize(nodes);
-        _fileService.WriteContent(localPatchNodePath, json);
+        var json = _serializationService.Serialize(patchNotes);
+        _fileService.WriteContent(localPatchNotesPath, json);
     }
 
-    public PatchNotes? LoadLocalPatchNotes(AbsolutePath localPatchNodePath)
+    public PatchNotes? LoadLocalPatchNotes(AbsolutePath localPatchNotesPath)
     {
-        if (!_fileService.Exists(localPatchNodePath))
+        if (!_fileService.Exists(localPatchNotesPath))
         {
             return null;
         }
@@ -83,21 +83,21 @@ class PatchnotesProcessor : BaseService<PatchnotesProcessor>
         // An unreadable or malformed cache is logged and treated like a missing one (null).
         try
         {
-            var json = File.ReadAllText(localPatchNodePath.ToString());
+            var json = File.ReadAllText(localPatchNotesPath.ToString());
             return _serializationService.Deserialize<PatchNotes>(json);
         }
         catch (Exception ex)
         {
-            Logger.Warning($"Cannot read local patch notes from [{localPatchNodePath}]: {ex.Message}");
+            Logger.Warning($"Cannot read local patch notes from [{localPatchNotesPath}]: {ex.Message}");
             return null;
         }
     }
 
-    public void DeleteLocalPatchNodes(AbsolutePath localPatchNodePath)
+    public void DeleteLocalPatchNotes(AbsolutePath localPatchNotesPath)
     {
-        if (_fileService.Exists(localPatchNodePath))
+        if (_fileService.Exists(localPatchNotesPath))
         {
-            _fileService.Delete(localPatchNodePath);
+            _fileService.Delete(localPatchNotesPath);
         }
     }
 }

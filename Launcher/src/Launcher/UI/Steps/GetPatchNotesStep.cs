@@ -39,30 +39,30 @@ class GetPatchNotesStep : IProcessingStep
         // The cache lives at <application subfolder>/patchnotes.json.
         AbsolutePath localPatchNotesPath = appFolderPath.Combine((RelativePath)PatchnotesProcessor.PatchnoteFileName);
         
-        var onlinePatchNodes = await _patchNoteProcessor.FetchPatchnodes(token);
-        if (onlinePatchNodes.Ok is not null)
+        var onlinePatchNotes = await _patchNoteProcessor.FetchPatchNotes(token);
+        if (onlinePatchNotes.Ok is not null)
         {
             // The broadcast happens before the cache write, so the view already has the notes even
             // if storing them throws.
             MessageBase.Broadcast(new PatchNodeMessage()
             {
-                patchNodes = onlinePatchNodes.Ok!,
+                patchNotes = onlinePatchNotes.Ok!,
                 onlineAvailable = true
             });
 
-            _patchNoteProcessor.StorePatchNodesLocally(onlinePatchNodes.Ok, localPatchNotesPath);
+            _patchNoteProcessor.StorePatchNotesLocally(onlinePatchNotes.Ok, localPatchNotesPath);
 
             return;
         }
 
         // The cache is only replaced after a successful download, so this is the last set fetched
         // online.
-        var localNodes = _patchNoteProcessor.LoadLocalPatchNotes(localPatchNotesPath);
-        if (localNodes is not null)
+        var localPatchNotes = _patchNoteProcessor.LoadLocalPatchNotes(localPatchNotesPath);
+        if (localPatchNotes is not null)
         {
             MessageBase.Broadcast(new PatchNodeMessage()
             {
-                patchNodes = localNodes,
+                patchNotes = localPatchNotes,
                 onlineAvailable = false
             });
         }

@@ -433,7 +433,7 @@ public partial class MainViewModel : ObservableObject,
         {
             PatchNotes.Clear();
             // The list is reversed, so the last received entry is shown first.
-            foreach (PatchNoteEntry entry in message.patchNodes.patchNotes.AsEnumerable().Reverse())
+            foreach (PatchNoteEntry entry in message.patchNotes.patchNotes.AsEnumerable().Reverse())
             {
                 PatchNotes.Add(entry);
             }

@@ -28,8 +28,8 @@ public class ConfigurationLoadingStep : IProcessingStep
     public async Task ExecuteAsync(CancellationToken token)
     {
         IConfigurationService configurationService      = _context.GetService<IConfigurationService>();
-        IConfigurationFetcher<UpdaterConfiguration> cf = _context.GetService<IConfigurationFetcher<UpdaterConfiguration>>();
-        var configuration                              = await cf.FetchAsync(token);
+        IConfigurationFetcher<UpdaterConfiguration> configurationFetcher = _context.GetService<IConfigurationFetcher<UpdaterConfiguration>>();
+        var configuration                              = await configurationFetcher.FetchAsync(token);
 
         // The fetched configuration is registered before anything else reads it, because the
         // repair step later looks up the remote workspace URL through the configuration service

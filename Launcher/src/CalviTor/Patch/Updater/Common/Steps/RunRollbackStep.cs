@@ -65,8 +65,8 @@ namespace CalviTor.Patch.Updater.Common.Steps
             // is thrown rather than skipped.
             if (indexResult.IsError)
             {
-                var xConfiguration = _context.GetService<IConfigurationService>().GetConfiguration<UpdaterConfiguration>();
-                SynchronizedLogger<RunRollbackStep>.Error($"Cannot fetch the Index Manifest from [{xConfiguration.Value.RemoteConfiguration?.RemoteWorkspaceUrl}]");
+                var configuration = _context.GetService<IConfigurationService>().GetConfiguration<UpdaterConfiguration>();
+                SynchronizedLogger<RunRollbackStep>.Error($"Cannot fetch the Index Manifest from [{configuration.Value.RemoteConfiguration?.RemoteWorkspaceUrl}]");
                 throw new PatcherException("Server unreachable",
                     "The index manifest could not be retrieved from the server. Please check your network connection.");
             }

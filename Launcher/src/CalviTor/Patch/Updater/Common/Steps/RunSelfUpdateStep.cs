@@ -43,8 +43,8 @@ namespace CalviTor.Patch.Updater.Common.Steps
 
             if (remoteSelfUpdateManifest.IsError)
             {
-                var xConfiguration = context.GetService<IConfigurationService>().GetConfiguration<UpdaterConfiguration>();
-                Logger.Warning($"Cannot fetch the Self Update Manifest from [{xConfiguration.Value.RemoteConfiguration?.RemoteWorkspaceUrl}]. Skipping...");
+                var configuration = context.GetService<IConfigurationService>().GetConfiguration<UpdaterConfiguration>();
+                Logger.Warning($"Cannot fetch the Self Update Manifest from [{configuration.Value.RemoteConfiguration?.RemoteWorkspaceUrl}]. Skipping...");
                 return;
             }
 

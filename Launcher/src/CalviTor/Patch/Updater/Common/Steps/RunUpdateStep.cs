@@ -79,7 +79,7 @@ namespace CalviTor.Patch.Updater.Common.Steps
 
             // Seeded with an error so the value broadcast after the loop can never be a success.
             // Every failure path below sets it back to an error.
-            Result<UpdateProcessingResult, UpdateProcessorError> r = UpdateProcessorError.InternalError;
+            Result<UpdateProcessingResult, UpdateProcessorError> updateResult = UpdateProcessorError.InternalError;
 
             // ── Retry loop ─────────────────────────────────────────────────────
             for (int attempt = 1; attempt <= MaxUpdateAttempts; attempt++)
@@ -113,7 +113,7 @@ namespace CalviTor.Patch.Updater.Common.Steps
                 if (updatePlanResult.IsError)
                 {
                     Logger.Error("The Update plan cannot be calculated!");
-                    r = UpdateProcessorError.InternalError;
+                    updateResult = UpdateProcessorError.InternalError;
 
                     if (!await ShouldRetryAsync(attempt, localManifestPath, token))
                         break;
@@ -125,9 +125,9 @@ namespace CalviTor.Patch.Updater.Common.Steps
 
                 // On success this result is kept and passed to RaiseUpdateFinished. On error it
                 // stays as the value broadcast if no later attempt succeeds.
-                r = await _updateProcessor.UpdateAsync(options, updatePlan, token);
+                updateResult = await _updateProcessor.UpdateAsync(options, updatePlan, token);
 
-                if (r.IsError)
+                if (updateResult.IsError)
                 {
                     Logger.Warning($"Update plan failed on attempt [{attempt}/{MaxUpdateAttempts}]!");
 
@@ -146,14 +146,14 @@ namespace CalviTor.Patch.Updater.Common.Steps
                 if (intact)
                 {
                     Logger.Info("Update successfully applied and verified!");
-                    RaiseUpdateFinished(r);
+                    RaiseUpdateFinished(updateResult);
                     return;   // ── Only exit point indicating full success ──
                 }
 
                 Logger.Error($"Update reported success but failed verification on attempt [{attempt}/{MaxUpdateAttempts}].");
                 // Overwrites the processor's success so that a final broadcast after this point
                 // reports failure.
-                r = UpdateProcessorError.InternalError;
+                updateResult = UpdateProcessorError.InternalError;
 
                 // No continue is needed here because this is already the end of the loop body.
                 if (!await ShouldRetryAsync(attempt, localManifestPath, token))
@@ -162,8 +162,8 @@ namespace CalviTor.Patch.Updater.Common.Steps
 
             // ── All attempts exhausted ─────────────────────────────────────────
             Logger.Error($"Update failed after [{MaxUpdateAttempts}] attempt(s) — flagged as failed.");
-            // Reached only through a break on the last attempt, and r then holds the last error.
-            RaiseUpdateFinished(r);
+            // Reached only through a break on the last attempt, and updateResult then holds the last error.
+            RaiseUpdateFinished(updateResult);
         }
 
         /// <summary>
