@@ -43,18 +43,18 @@ namespace CalviTor.Patch.Core.Updater.Manifests
             if (indexResult.IsError)
             {
                 Logger.Warning($"The [{PathConstants.IndexManifestFileName}] manifest cannot be downloaded. Error: [{indexResult.Error.Error.ToString()}] - Status Code: [{indexResult.Error.StatusCode}]");
-                return (Result<IndexManifest, DownloadErrorPayload>)indexResult.Error;
+                return indexResult.Error;
             }
 
-            return (Result<IndexManifest, DownloadErrorPayload>)indexResult.Ok;
+            return indexResult.Ok;
         }
 
-        public async Task<Result<BuildManifest, DownloadErrorPayload>> FetchBuildManifestAsync(CalviTor.Patch.Core.Versioning.IVersion version, CancellationToken cancellationToken)
+        public async Task<Result<BuildManifest, DownloadErrorPayload>> FetchBuildManifestAsync(IVersion version, CancellationToken cancellationToken)
         {
             return await _manifestFetcher.FetchBuildManifestAsync(version, cancellationToken);
         }
 
-        public async Task<Result<PatchManifest, DownloadErrorPayload>> FetchPatchManifestAsync(CalviTor.Patch.Core.Versioning.IVersion from, CalviTor.Patch.Core.Versioning.IVersion to, CancellationToken cancellationToken)
+        public async Task<Result<PatchManifest, DownloadErrorPayload>> FetchPatchManifestAsync(IVersion from, IVersion to, CancellationToken cancellationToken)
         {
             return await _manifestFetcher.FetchPatchManifestAsync(from, to, cancellationToken);
         }

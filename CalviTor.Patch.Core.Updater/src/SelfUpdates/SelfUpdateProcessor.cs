@@ -240,7 +240,7 @@ namespace CalviTor.Patch.Core.Updater.SelfUpdates
                     continue;
                 }
 
-                var targetManifest = target.TryGetFileManifestByPath((RelativePath)localManifest.Path);
+                var targetManifest = target.TryGetFileManifestByPath(localManifest.Path);
                 if (!targetManifest.HasValue)
                 {
                     _fileService.DeleteWithUnlock((RelativePath)localManifest.Path);

@@ -81,7 +81,7 @@ namespace CalviTor.Patch.Core.Updater.Updates.Handlers
 
             var buildManifest = buildManifestResult.Ok;
 
-            var localBuildManifestPath = _pathService.GetApplicationSubfolderPath(options.ApplicationSubfolderName).Combine((RelativePath)PathConstants.BuildManifestFileName);
+            var localBuildManifestPath = _pathService.GetApplicationSubfolderPath(options.ApplicationSubfolderName).Combine(PathConstants.BuildManifestFileName);
 
             _manifestProcessor.DeleteLocalBuildManifest(localBuildManifestPath);
             
@@ -120,7 +120,7 @@ namespace CalviTor.Patch.Core.Updater.Updates.Handlers
         protected void ProcessDeleteOperation(PatchDeleteOperation operation, UpdateProcessorOptions options)
         {
             var applicationPath = _pathService.GetApplicationSubfolderPath(options.ApplicationSubfolderName);
-            var originalPath = applicationPath.Combine((RelativePath)operation.Path);
+            var originalPath = applicationPath.Combine(operation.Path);
 
             if (!IsInsideFolder(applicationPath.ToString(), originalPath.ToString()))
             {
@@ -161,7 +161,7 @@ namespace CalviTor.Patch.Core.Updater.Updates.Handlers
             UpdateProcessorOptions options,
             CancellationToken token)
         {
-            var buildManifestFileManifest = buildManifest.TryGetFileManifestByPath((RelativePath)operation.Path);
+            var buildManifestFileManifest = buildManifest.TryGetFileManifestByPath(operation.Path);
 
             long originalSize = 0;
             if (buildManifestFileManifest.HasValue)
@@ -170,7 +170,7 @@ namespace CalviTor.Patch.Core.Updater.Updates.Handlers
             }
 
             var applicationPath = _pathService.GetApplicationSubfolderPath(options.ApplicationSubfolderName);
-            var originalPath = applicationPath.Combine((RelativePath)operation.Path);
+            var originalPath = applicationPath.Combine(operation.Path);
 
             if (!IsInsideFolder(applicationPath.ToString(), originalPath.ToString()))
             {
@@ -186,9 +186,9 @@ namespace CalviTor.Patch.Core.Updater.Updates.Handlers
             using var bufferHandle = _fileService.CreateWithSize(bufferPath, operation.Size);
 
             var url = ((HttpRelativeUrl)PathConstants.BuildsFolderName)
-                .Combine((HttpRelativeUrl)buildManifest.BuildVersion)
-                .Combine((HttpRelativeUrl)PathConstants.ArtifactsFolderName)
-                .Combine((HttpRelativeUrl)operation.ArtifactName);
+                .Combine(buildManifest.BuildVersion)
+                .Combine(PathConstants.ArtifactsFolderName)
+                .Combine(operation.ArtifactName);
 
             var downloadResult = await _downloadService.DownloadAsync(url, bufferHandle.Stream, DownloadOptions.Default, token);
             _progressService.IncreaseProgress(operation.CompressedSize);
@@ -220,9 +220,9 @@ namespace CalviTor.Patch.Core.Updater.Updates.Handlers
         private HttpRelativeUrl GetArtifactRelativeUrl(PatchManifest manifest, PatchUpdateOperation operation)
         {
             return ((HttpRelativeUrl)PathConstants.PatchesFolderName)
-                .Combine((HttpRelativeUrl)PathsUtility.GetPatchName(_versionService.Parse(manifest.VersionFrom), _versionService.Parse(manifest.VersionTo)))
-                .Combine((HttpRelativeUrl)PathConstants.ArtifactsFolderName)
-                .Combine((HttpRelativeUrl)operation.ArtifactName);
+                .Combine(PathsUtility.GetPatchName(_versionService.Parse(manifest.VersionFrom), _versionService.Parse(manifest.VersionTo)))
+                .Combine(PathConstants.ArtifactsFolderName)
+                .Combine(operation.ArtifactName);
         }
 
         protected virtual async Task ProcessUpdateOperationsAsync(
@@ -249,7 +249,7 @@ namespace CalviTor.Patch.Core.Updater.Updates.Handlers
             UpdateProcessorOptions options,
             CancellationToken token)
         {
-            var buildManifestFileManifest = buildManifest.TryGetFileManifestByPath((RelativePath)operation.Path);
+            var buildManifestFileManifest = buildManifest.TryGetFileManifestByPath(operation.Path);
             long originalSize = 0;
             if (buildManifestFileManifest.HasValue)
             {
@@ -257,7 +257,7 @@ namespace CalviTor.Patch.Core.Updater.Updates.Handlers
             }
 
             var applicationPath = _pathService.GetApplicationSubfolderPath(options.ApplicationSubfolderName);
-            var originalPath = applicationPath.Combine((RelativePath)operation.Path);
+            var originalPath = applicationPath.Combine(operation.Path);
 
             if (!IsInsideFolder(applicationPath.ToString(), originalPath.ToString()))
             {

@@ -48,7 +48,7 @@ class PatchnotesProcessor : BaseService<PatchnotesProcessor>
         };
 
         var patchNotesResult = await _downloadService.DownloadJsonAsync<PatchNotes>(
-            (HttpRelativeUrl) PatchnoteFileName,
+            PatchnoteFileName,
             patchnoteDownloadOptions,
             cancellationToken);
 

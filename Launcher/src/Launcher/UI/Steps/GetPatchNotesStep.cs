@@ -35,9 +35,9 @@ class GetPatchNotesStep : IProcessingStep
 
     private async Task CheckPatchnotes(UpdaterRuntimeContext context, CancellationToken token)
     {
-        AbsolutePath appFolderPath = _pathService.GetApplicationSubfolderPath((RelativePath)PathConstants.AppFolderName);
+        AbsolutePath appFolderPath = _pathService.GetApplicationSubfolderPath(PathConstants.AppFolderName);
         // The cache lives at <application subfolder>/patchnotes.json.
-        AbsolutePath localPatchNotesPath = appFolderPath.Combine((RelativePath)PatchnotesProcessor.PatchnoteFileName);
+        AbsolutePath localPatchNotesPath = appFolderPath.Combine(PatchnotesProcessor.PatchnoteFileName);
         
         var onlinePatchNotes = await _patchNoteProcessor.FetchPatchNotes(token);
         if (onlinePatchNotes.Ok is not null)

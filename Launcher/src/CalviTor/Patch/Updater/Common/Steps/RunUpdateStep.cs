@@ -52,9 +52,9 @@ namespace CalviTor.Patch.Updater.Common.Steps
         private async Task RunUpdaterPipelineAsync(CancellationToken token)
         {
             // Fetch the index manifest once — all attempts use the same remote state.
-            var appSubfolderName     = (RelativePath)PathConstants.AppFolderName;
+            var appSubfolderName     = PathConstants.AppFolderName;
             var applicationFolderPath = _pathService.GetApplicationSubfolderPath(appSubfolderName);
-            var localManifestPath     = applicationFolderPath.Combine((RelativePath)PathConstants.BuildManifestFileName);
+            var localManifestPath     = applicationFolderPath.Combine(PathConstants.BuildManifestFileName);
 
             // Fetched once before the loop, so every attempt plans against the same remote index
             // even if the server changes in the meantime.
